@@ -85,7 +85,7 @@ namespace AppServer
         }
 
         public int ProgramLogin(object[] pDataIN, out object[] pDataOUT, out string pStError) {
-            Registrar("ProgramLogin", pDataIN);
+            Registrar("ProgramLogin", (object)pDataIN);
             if (pDataIN.Length == 2 && Equals(pDataIN[0], usuarioValido) && Equals(pDataIN[1], claveValida)) {
                 usuario = usuarioValido;
                 pDataOUT = new object[] { usuario };
@@ -143,7 +143,7 @@ namespace AppServer
         }
 
         public int Generic(object[] pDataIN, out object[] pDataOUT) {
-            Llamada("Generic", pDataIN);
+            Llamada("Generic", (object)pDataIN);
             pDataOUT = pDataIN.Concat(new object[] { usuario, empresa }).ToArray();
             return pDataOUT.Length;
         }
@@ -167,17 +167,17 @@ namespace AppServer
         }
 
         public int GenerarRMT(object[] pDataIN) {
-            Llamada("GenerarRMT", pDataIN);
+            Llamada("GenerarRMT", (object)pDataIN);
             return pDataIN.Length;
         }
 
         public void AsignaEmpresa(object[] pDataIN) {
-            Llamada("AsignaEmpresa", pDataIN);
+            Llamada("AsignaEmpresa", (object)pDataIN);
             empresa = Convert.ToString(pDataIN[0]);
         }
 
         public int EjecutarSQL(object[] pDataIN, out object[] pDataOUT, out string pStError) {
-            Llamada("EjecutarSQL", pDataIN);
+            Llamada("EjecutarSQL", (object)pDataIN);
             try {
                 pDataOUT = Consultar((string)pDataIN[0], pDataIN.Skip(1).ToArray());
                 pStError = "";
