@@ -64,10 +64,10 @@ namespace KEd3escaBD
                 this.InicializaServer();
                 var datos = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 return datos == null ? System.DBNull.Value : datos;
-            } catch (TimeoutException) {
+            } catch (TimeoutException ex) {
+                // The server may have applied the delta already, so the call is not repeated.
                 this.InicializaServer();
-                var datos = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return datos == null ? System.DBNull.Value : datos;
+                throw new COMException(ex.GetType().FullName + Message);
             } catch (Exception ex) {
                 throw new COMException(ex.GetType().FullName + ex.Message);
             }
@@ -234,11 +234,13 @@ namespace KEd3escaBD
 
         /// <summary>
         /// The values are kept so InicializaServer can rebuild the channel after a failure. Each
-        /// call replaces the current channel without closing the old one.
+        /// call aborts the current channel, which may be faulted, before replacing it.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB) {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<ServiceReference.IKEd3escaWCF>(valueA,valueB).Channel;
         }
 
@@ -379,9 +381,9 @@ namespace KEd3escaBD
         }
         
         /// <summary>
-        /// Communication errors and timeouts both reconnect, log in again and run the statement
-        /// once more. A statement that reached the server before the failure may therefore run
-        /// twice.
+        /// Communication errors and timeouts both reconnect and log in again. Only after a
+        /// communication error is the statement run once more; after a timeout it may have run on
+        /// the server already, so the timeout is reported instead.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError) {
             try {
@@ -399,13 +401,9 @@ namespace KEd3escaBD
                 var datos = com.EjecutarSQL(param, out objOut, out pStError);
                 pDataOUT = objOut;
                 return datos;
-            } catch (TimeoutException ) {
+            } catch (TimeoutException ex) {
                 this.InicializaServer();
-                Object[] param = (Object[])pDataIN;
-                Object[] objOut; 
-                var datos = com.EjecutarSQL(param, out objOut, out pStError);
-                pDataOUT = objOut;
-                return datos;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             } catch (Exception ex) {
                 throw new COMException(ex.GetType().FullName + "  " + ex.Message);
             }

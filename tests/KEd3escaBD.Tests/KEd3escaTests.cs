@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using AppServer;
@@ -109,6 +110,13 @@ namespace KEd3escaBD.Tests
             Assert.Equal(new object[] { new object[] { 5L, null } }, datos);
             Assert.Equal(1, kEd3esca.EjecutarSQL(new object[] { "SELEC 1" }, out datos, out error));
             Assert.Contains("syntax error", error);
+            // A statement that outlasts the call's timeout is reported, not run a second time.
+            kEd3esca.EjecutarSQL(new object[] { "CREATE TABLE LENTA (A)" }, out datos, out error);
+            var canal = (IContextChannel)typeof(KEd3esca).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(kEd3esca);
+            canal.OperationTimeout = TimeSpan.FromMilliseconds(300);
+            Assert.Contains("El tiempo de inactividad", Assert.Throws<COMException>(() => kEd3esca.EjecutarSQL(new object[] { "INSERT INTO LENTA WITH RECURSIVE C(X) AS (SELECT 1 UNION ALL SELECT X + 1 FROM C WHERE X < 3000000) SELECT MAX(X) FROM C" }, out datos, out error)).Message);
+            kEd3esca.EjecutarSQL(new object[] { "SELECT COUNT(*) FROM LENTA" }, out datos, out error);
+            Assert.Equal(new object[] { new object[] { 1L } }, datos);
         }
 
         [Fact]
@@ -136,6 +144,9 @@ namespace KEd3escaBD.Tests
             Conectar(true).AS_ApplyUpdates("dspA", new byte[] { 7 }, -1, out cantidad, ref ownerData);
             Assert.Equal(new byte[] { 7 }, kEd3esca.AS_GetRecords("dspA", -1, out cantidad, 0, "", ref parametros, ref ownerData));
             Reabrir();
+            // Mono reports the lost server as a timeout: EjecutarSQL reconnects, reports it and does
+            // not repeat the statement.
+            Assert.Throws<COMException>(() => kEd3esca.EjecutarSQL(new object[] { "SELECT 1" }, out datos, out error));
             Assert.Equal(0, kEd3esca.EjecutarSQL(new object[] { "SELECT 1" }, out datos, out error));
             Reabrir();
             Assert.Contains("El tiempo de inactividad", Assert.Throws<COMException>(() => kEd3esca.Generic(new object[0], out datos)).Message);
@@ -151,5 +162,6 @@ namespace KEd3escaBD.Tests
             host.Close();
             otro.Dispose();
         }
+
     }
 }
