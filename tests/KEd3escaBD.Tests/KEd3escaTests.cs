@@ -113,8 +113,8 @@ namespace KEd3escaBD.Tests
             // A statement that outlasts the call's timeout is reported, not run a second time.
             kEd3esca.EjecutarSQL(new object[] { "CREATE TABLE LENTA (A)" }, out datos, out error);
             var canal = (IContextChannel)typeof(KEd3esca).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(kEd3esca);
-            canal.OperationTimeout = TimeSpan.FromMilliseconds(300);
-            Assert.Contains("El tiempo de inactividad", Assert.Throws<COMException>(() => kEd3esca.EjecutarSQL(new object[] { "INSERT INTO LENTA WITH RECURSIVE C(X) AS (SELECT 1 UNION ALL SELECT X + 1 FROM C WHERE X < 3000000) SELECT MAX(X) FROM C" }, out datos, out error)).Message);
+            canal.OperationTimeout = TimeSpan.FromMilliseconds(500);
+            Assert.Contains("El tiempo de inactividad", Assert.Throws<COMException>(() => kEd3esca.EjecutarSQL(new object[] { "INSERT INTO LENTA WITH RECURSIVE C(X) AS (SELECT 1 UNION ALL SELECT X + 1 FROM C WHERE X < 10000000) SELECT MAX(X) FROM C" }, out datos, out error)).Message);
             kEd3esca.EjecutarSQL(new object[] { "SELECT COUNT(*) FROM LENTA" }, out datos, out error);
             Assert.Equal(new object[] { new object[] { 1L } }, datos);
         }
