@@ -162,6 +162,5 @@ namespace KEd3escaBD.Tests
             host.Close();
             otro.Dispose();
         }
-
     }
 }
