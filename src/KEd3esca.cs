@@ -13,7 +13,7 @@ namespace KEd3escaBD
     [ComVisible(true), Guid("F371AB0C-FEBF-4E68-A638-3D398882EF43")]
     public interface IKEd3esca
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string servidor, string puerto);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         
@@ -38,8 +38,8 @@ namespace KEd3escaBD
         private object g_data_in = null;
         private object g_data_out = null;
         private string g_Txterror = null;
-        private string g_valueA = null;
-        private string g_valueB = null;
+        private string g_servidor = null;
+        private string g_puerto = null;
         /// <summary>
         /// This text is appended after the exception type name when a timeout or lost connection is
         /// reported to COM callers.
@@ -224,7 +224,7 @@ namespace KEd3escaBD
         /// with no logged-in state until ProgramLogin runs again.
         /// </summary>
         private void InicializaServer() {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             // Only a result of 1 is treated as a failed re-login and raised with the server's
             // error text. Any other value, including the 0 that ProgramLogin returns after a
             // communication or timeout error, lets the caller go on to its retry.
@@ -236,12 +236,12 @@ namespace KEd3escaBD
         /// The values are kept so InicializaServer can rebuild the channel after a failure. Each
         /// call aborts the current channel, which may be faulted, before replacing it.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB) {
-            g_valueA = valueA;
-            g_valueB = valueB;
+        public void Set_Appserver(string servidor, string puerto) {
+            g_servidor = servidor;
+            g_puerto = puerto;
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new ServiceWrapper<ServiceReference.IKEd3escaWCF>(valueA,valueB).Channel;
+            com = new ServiceWrapper<ServiceReference.IKEd3escaWCF>(servidor,puerto).Channel;
         }
 
         public int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError) {
