@@ -77,12 +77,13 @@ namespace KEd3escaBD
             string CommandText, ref object Params, ref object OwnerData) {
             // A null command text is sent as an empty string.
             if (CommandText == null)
-                CommandText = ""; Object[] param = Params as Object[];
+                CommandText = "";
+            Object[] param;
             // A DBNull parameter becomes an empty string. The else branch below then wraps it into
             // a one-element array, so the service receives {""}.
             if (Params is DBNull)
                 Params = "";
-            if (Params is Object[] && !(Params is DBNull))
+            if (Params is Object[])
                 param = (Object[])Params;
             else {
                 // A single non-array value is wrapped so the contract's object[] parameter is
@@ -116,7 +117,7 @@ namespace KEd3escaBD
         /// object array, or the cast fails and the error reaches the caller as a COMException.
         /// </summary>
         public object AS_DataRequest(string ProviderName, object Data) {
-            Object[] param = Data as Object[];
+            Object[] param;
             if (!(Data is DBNull))
                 param = (Object[])Data; else {
                 param = new Object[1];
@@ -272,7 +273,6 @@ namespace KEd3escaBD
                 throw new COMException(ex.Message);
             }
         }
-        private void OnChannelFaulted(object sender, EventArgs e){}
         
         /// <summary>
         /// Generic never reconnects. Both communication and timeout errors are reported with the
@@ -352,8 +352,7 @@ namespace KEd3escaBD
         public int GenerarRMT(object pDataIN) {
             try {
                 Object[] param = (Object[])pDataIN;
-                var datos = com.GenerarRMT(param);
-                return datos;
+                return com.GenerarRMT(param);
             } catch (FaultException ex) {
                 throw new COMException(ex.Message);
             } catch (CommunicationException ex) {
